@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Net;
-using Zaltevo.EasyView.Driver.DriverInterface;
 using Zaltevo.EasyView.Enums;
 using AxnvUnifiedControlLib;
 using System.Drawing;
