@@ -418,6 +418,7 @@ namespace Zaltevo.EasyView.Driver.CameraProcols
 		/// <param name="OnOff">true On, false Off</param>
 		public void BackLight( bool OnOff )
 		{
+			ToogleBackLight();
 		}
 
 	}

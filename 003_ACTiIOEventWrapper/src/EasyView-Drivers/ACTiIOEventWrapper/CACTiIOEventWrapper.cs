@@ -89,7 +89,7 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
             }
             
             // Create static thread for connecting ACTi IO class
-            if (m_Thread == null)
+            if (m_Thread == null || !m_Thread.IsAlive)
             {
                 m_Unconnected = 1;
                 m_Thread = new Thread(WorkThread);
