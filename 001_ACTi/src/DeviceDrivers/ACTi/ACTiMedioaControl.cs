@@ -180,7 +180,7 @@ namespace Zaltevo.EasyView.Driver.ACTi
                 case 2:
                     m_StreamConfig.m_Format = TStreamConfig.enumFormat.NTSC;
                     m_StreamConfig.m_Horizontal = 160;
-                    m_StreamConfig.m_Vertical = 122;
+                    m_StreamConfig.m_Vertical = 120;
                     break;
                 case 3:
                     m_StreamConfig.m_Format = TStreamConfig.enumFormat.PAL;
