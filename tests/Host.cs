@@ -69,7 +69,7 @@ namespace Zaltevo.EasyView.Driver.Tests
 			return done;
 		}
 
-		public void Dispose()
+		public virtual void Dispose()
 		{
 			m_Form.Dispose();
 			Console.SetOut(m_Console);

@@ -72,7 +72,7 @@ namespace Zaltevo.EasyView.Driver.Tests
 			return m_Form.Controls.OfType<AxnvUnifiedControl>().Single(control => control.MediaSource == MediaSource);
 		}
 
-		public new void Dispose()
+		public override void Dispose()
 		{
 			m_Nvr.Dispose();
 			m_Server.Stop();
@@ -92,7 +92,6 @@ namespace Zaltevo.EasyView.Driver.Tests
 				Assert.True(host.m_Nvr.GetCameraInfo(host.m_Address, out cameras));
 				Assert.Equal(new[] { "1 Gate 127.0.0.51 Admin 123456", "2 Yard 127.0.0.52 Admin 654321" },
 					cameras.Select(camera => camera.m_Id + " " + camera.m_Name + " " + camera.m_IPAddress + " " + camera.m_UserName + " " + camera.m_Password));
-				host.Dispose();
 			}
 		}
 
@@ -126,7 +125,6 @@ namespace Zaltevo.EasyView.Driver.Tests
 				Assert.False(host.Events<TIOControl>().Last().m_InControl);
 				Assert.False(nvr.IsInStreamControl(token));
 				Assert.Equal(new[] { "1: Stop()", "1: Disconnect()" }, host.Take("127.0.0.52"));
-				host.Dispose();
 			}
 		}
 
@@ -165,7 +163,6 @@ namespace Zaltevo.EasyView.Driver.Tests
 				nvr.Iris(camera, enumCamIris.STOP);
 				nvr.ReleaseCamera(camera);
 				Assert.False(host.Events<TIOControl>().Last().m_InControl);
-				host.Dispose();
 			}
 		}
 
@@ -182,7 +179,6 @@ namespace Zaltevo.EasyView.Driver.Tests
 				nvr.DayNight(camera, enumCamDayNight.Night, 0);
 				nvr.BackLight(camera, true, 0);
 				Assert.Equal(new[] { "1: SendPTZCommand(020005747B)", "1: SendPTZCommand(020010060018)" }, host.Take("127.0.0.52"));
-				host.Dispose();
 			}
 		}
 	}
@@ -199,7 +195,6 @@ namespace Zaltevo.EasyView.Driver.Tests
 				TimeBlock[] blocks = host.Timeline(Day.AddHours(13));
 				Assert.Equal(new[] { Day.AddHours(8), Day.AddHours(10) }, blocks.Select(block => block.m_Start));
 				Assert.Equal(new[] { Day.AddHours(1), Day.AddHours(1) }, blocks.Select(block => block.m_Duration));
-				host.Dispose();
 			}
 		}
 
@@ -229,7 +224,6 @@ namespace Zaltevo.EasyView.Driver.Tests
 				Assert.Equal(@"D:\1\1000.raw", PickedFile(host, Day.AddHours(12)));
 				Assert.Equal(@"D:\1\0800.raw", PickedFile(host, Day.AddHours(7)));
 				Assert.Null(PickedFile(host, Day.AddDays(5)));
-				host.Dispose();
 			}
 		}
 
@@ -294,7 +288,6 @@ namespace Zaltevo.EasyView.Driver.Tests
 				nvr.StopPlaybackStream(token);
 				Assert.False(host.Events<TIOControl>().Last().m_InControl);
 				Assert.Equal(enumPlayBackStates.Unknown, nvr.PlaybackState(token));
-				host.Dispose();
 			}
 		}
 
@@ -328,7 +321,6 @@ namespace Zaltevo.EasyView.Driver.Tests
 				Assert.True(Host.Pump(() => nvr.PlaybackState(token) == enumPlayBackStates.ForwardNormal, 65000));
 				Assert.Contains("1: StopRecord()", host.Take(@"D:\1\1000.raw"));
 				nvr.StopPlaybackStream(token);
-				host.Dispose();
 			}
 		}
 	}
