@@ -16,6 +16,11 @@ namespace Zaltevo.EasyView.Driver.Tests
 			ACTiVideoServer.ACTiVideoServer server = new ACTiVideoServer.ACTiVideoServer();
 			server.eventDriver += host.Hear;
 			server.Connect(0, "Admin", "123456", 0, new object[] { new IPEndPoint(IPAddress.Loopback, 80), null, HostName });
+
+			// the wrapper's thread connects the event control (#1) when it runs: wait for it, so its lines are not taken as the device's
+			List<string> calls = new List<string>();
+			Assert.True(Host.Pump(() => { calls.AddRange(host.Take(HostName)); return calls.Contains("1: Play()"); }), "event control connected");
+			Assert.Equal(new[] { "1: Connect(0)", "1: Play()" }, calls);
 			return server;
 		}
 
@@ -33,7 +38,7 @@ namespace Zaltevo.EasyView.Driver.Tests
 				TTokenId token = server.CanBeUsedAsStream(0, "view", 0);
 				server.ShowStream(2, token, host.m_Form, new CDeviceInfo(), 0, 0, 320, 240, 0);
 
-				Assert.Equal(new[] { "2: Connect(0)", "2: Play()" }, host.Take("127.0.0.31").Where(call => call.StartsWith("2:")));
+				Assert.Equal(new[] { "2: Connect(0)", "2: Play()" }, host.Take("127.0.0.31"));
 				TIOControl inControl = host.Events<TIOControl>().Single();
 				Assert.True(inControl.m_InControl);
 				Assert.Equal("view", inControl.m_Data);
@@ -123,12 +128,9 @@ namespace Zaltevo.EasyView.Driver.Tests
 			using (Host host = new Host())
 			{
 				ACTiVideoServer.ACTiVideoServer server = Connect(host, "127.0.0.33");
-				Host other = new Host();
-				ACTiVideoServer.ACTiVideoServer otherServer = Connect(other, "127.0.0.34");
 
-				// the wrapper's thread connects the event controls; a start repeated is no change
+				// inputs are enabled after the event control plays; a start repeated is no change
 				Assert.True(Host.Pump(() => { AxnvUnifiedControl.RaiseDeviceInput("127.0.0.33", false, 0x03); return Pins(host, enumPinType.Digital).Count == 2; }));
-				Assert.Contains("1: Connect(0)", host.Take("127.0.0.33"));
 				Assert.Equal(enumBoxStatus.Ok, host.Events<TIOBoxStatus>().Single().m_Status);
 				Assert.Equal(new[] { enumDirection.Input, enumDirection.Input, enumDirection.Output }, host.Events<TIOPins>().Select(pins => pins.m_Direction).ToArray());
 				AxnvUnifiedControl.RaiseDeviceInput("127.0.0.33", false, 0x02);
@@ -139,7 +141,9 @@ namespace Zaltevo.EasyView.Driver.Tests
 				AxnvUnifiedControl.RaiseDeviceInput("127.0.0.33", true, 0);
 				Assert.Equal(new[] { "0 up", "1 up", "0 down", "1 down" }, Pins(host, enumPinType.Motion));
 
-				// another host's events are its own
+				// another host's events are its own, once the wrapper's thread has ended and starts again
+				Host other = new Host();
+				ACTiVideoServer.ACTiVideoServer otherServer = Connect(other, "127.0.0.34");
 				Assert.Empty(other.Events<TIOPin>());
 				Assert.True(Host.Pump(() => { AxnvUnifiedControl.RaiseDeviceInput("127.0.0.34", false, 0x01); return other.Events<TIOPin>().Count == 1; }));
 				Assert.Equal(8, host.Events<TIOPin>().Count);
@@ -167,7 +171,6 @@ namespace Zaltevo.EasyView.Driver.Tests
 				TTokenId output = server.CanBeUsedAsOutput(new DeviceInfo { ID = 1 }, 0, device, 0, "siren", 0);
 				Assert.True(server.IsInOutputControl(output));
 				Assert.False(server.IsInOutputControl(new TTokenId(server, "other", 1, device)));
-				Assert.True(Host.Pump(() => host.Take("127.0.0.35").Contains("1: Play()")), "event control connected");
 
 				server.Activate(output, 0, enumPinState.Active, 0);
 				server.Activate(output, 1, enumPinState.Active, 0);
