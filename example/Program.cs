@@ -40,9 +40,10 @@ namespace Zaltevo.EasyView.Example
 
 		private static Action ShowCamera(Form form, string Host, string User, string Password, uint Camera)
 		{
-			CACTiCamSysInfo info = new CACTiCamSysInfo(EndPoint(Host).Address, User, Password);
+			IPEndPoint endPoint = EndPoint(Host);
+			CACTiCamSysInfo info = new CACTiCamSysInfo(endPoint.Address, User, Password);
 			Console.Write(info.GetCameraSysInfo() ? info.ToString() : "No system info from " + Host + "\n");
-			CACTiMediaControl media = new CACTiMediaControl(form, User, Password, EndPoint(Host), Host);
+			CACTiMediaControl media = new CACTiMediaControl(form, User, Password, endPoint, Host);
 			media.SetLocation(0, 0, form.ClientSize.Width, form.ClientSize.Height);
 			media.StartStream(form, Camera);
 			return () => { media.StopStream(); media.Dispose(); };
