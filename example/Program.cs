@@ -35,7 +35,7 @@ namespace Zaltevo.EasyView.Example
 		private static IPEndPoint EndPoint(string Host)
 		{
 			string[] parts = Host.Split(':');
-			return new IPEndPoint(IPAddress.Parse(parts[0]), parts.Length > 1 ? int.Parse(parts[1]) : 80);
+			return new IPEndPoint(Dns.GetHostAddresses(parts[0])[0], parts.Length > 1 ? int.Parse(parts[1]) : 80);
 		}
 
 		private static Action ShowCamera(Form form, string Host, string User, string Password, uint Camera)

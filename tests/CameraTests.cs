@@ -91,7 +91,7 @@ namespace Zaltevo.EasyView.Driver.Tests
 				{
 					"3: Connect(0)", "3: Play()",
 					"3: SendPTZCommand(FF03000C0A0A23)", "3: SendPTZCommand(FF030000000003)", "3: SendPTZCommand(FF030020000023)",
-					"3: SendPTZCommand(FF0300A00000A3)", "3: SendPTZCommand(FF030003000208)", "3: SendPTZCommand(FF030031000135)",
+					"3: SendPTZCommand(FF030120000024)", "3: SendPTZCommand(FF030003000208)", "3: SendPTZCommand(FF030031000135)",
 					"3: SendPTZCommand(FF030007004D57)", "3: PTZIris(AUTO)", "3: PTZDayNight(ON)", "3: DigitalOutput(1, 0, 0, 0)",
 					"3: PTZOSD(OFF)", "3: PTZBLC(OFF)", "3: PTZDayNight(OFF)", "3: PTZMove(STOP)", "3: PTZZoom(STOP)", "3: PTZFocus(STOP)", "3: PTZIris(STOP)",
 					"3: PTZOSD(OFF)", "3: PTZBLC(OFF)", "3: PTZDayNight(OFF)", "3: PTZMove(STOP)", "3: PTZZoom(STOP)", "3: PTZFocus(STOP)", "3: PTZIris(STOP)",

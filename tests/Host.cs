@@ -19,11 +19,13 @@ namespace Zaltevo.EasyView.Driver.Tests
 		private readonly TextWriter m_Writer;
 		public readonly Form m_Form = new Form { Width = 640, Height = 480 };
 		public readonly List<TIOEvent> m_Events = new List<TIOEvent>();
+		private static Exception m_Unhandled;
 
 		public Host()
 		{
 			m_Writer = TextWriter.Synchronized(m_Device);
 			Console.SetOut(m_Writer);
+			Application.ThreadException += Unhandled;
 			m_Form.Show();
 			Application.DoEvents();
 		}
@@ -57,6 +59,7 @@ namespace Zaltevo.EasyView.Driver.Tests
 			return lines.Where(line => line.StartsWith(prefix)).Select(line => line.Substring(prefix.Length)).ToList();
 		}
 
+		/// <summary>Runs the message loop until Until holds or the time is up; what a driver let go unhandled is thrown</summary>
 		public static bool Pump(Func<bool> Until, int Milliseconds = 5000)
 		{
 			Stopwatch watch = Stopwatch.StartNew();
@@ -64,14 +67,23 @@ namespace Zaltevo.EasyView.Driver.Tests
 			while (!(done = Until()) && watch.ElapsedMilliseconds < Milliseconds)
 			{
 				Application.DoEvents();
+				Exception unhandled = Interlocked.Exchange(ref m_Unhandled, null);
+				if (unhandled != null)
+					throw new Exception("unhandled in the message loop", unhandled);
 				Thread.Sleep(10);
 			}
 			return done;
 		}
 
+		private static void Unhandled(object sender, ThreadExceptionEventArgs e)
+		{
+			m_Unhandled = e.Exception;
+		}
+
 		public virtual void Dispose()
 		{
 			m_Form.Dispose();
+			Application.ThreadException -= Unhandled;
 			Console.SetOut(m_Console);
 		}
 	}

@@ -129,6 +129,27 @@ namespace Zaltevo.EasyView.Driver.Tests
 		}
 
 		[Fact]
+		public void ACameraThatDoesNotAnswerIsReportedOutOfControl()
+		{
+			using (NvrHost host = new NvrHost())
+			{
+				AxnvUnifiedControl.SetDeviceReachable("127.0.0.52", false);
+				try
+				{
+					host.m_Nvr.ShowStream(1, host.m_Nvr.CanBeUsedAsStream(0, "view", 0), host.m_Form, NvrHost.Camera("127.0.0.52"), 0, 0, 320, 240, 0);
+					Assert.True(Host.Pump(() => host.Events<TIOControl>().Any()));
+					Host.Pump(() => false, 200);
+				}
+				finally
+				{
+					AxnvUnifiedControl.SetDeviceReachable("127.0.0.52", true);
+				}
+				Assert.False(host.Events<TIOControl>().Single().m_InControl);
+				Assert.Equal(new[] { "1: Connect(1)" }, host.Take("127.0.0.52"));
+			}
+		}
+
+		[Fact]
 		public void PtzOnALiveCameraIsPelcoD()
 		{
 			using (NvrHost host = new NvrHost())
@@ -156,7 +177,7 @@ namespace Zaltevo.EasyView.Driver.Tests
 				Assert.Equal(new[]
 				{
 					"2: SendPTZCommand(FF020002020006)", "2: SendPTZCommand(FF02000300060B)", "2: SendPTZCommand(FF020042020046)",
-					"2: SendPTZCommand(FF020142020047)", "2: SendPTZCommand(FF020242020048)", "2: SendPTZCommand(FF020005004D54)",
+					"2: SendPTZCommand(FF0200C20200C6)", "2: SendPTZCommand(FF0204C20200CA)", "2: SendPTZCommand(FF020005004D54)",
 					"2: PTZDayNight(ON)", "2: PTZBLC(ON)", "2: DigitalOutput(0, 1, 0, 0)"
 				}, host.Take("127.0.0.51"));
 

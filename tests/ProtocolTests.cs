@@ -40,11 +40,17 @@ namespace Zaltevo.EasyView.Driver.Tests
 		public void LensFrames()
 		{
 			Assert.Equal(new[] { "FF010040000041" }, Frames(p => p.Zoom(-1)));
-			Assert.Equal(new[] { "FF010100000002" }, Frames(p => p.Focus(enumCamFocus.FAR)));
-			Assert.Equal(new[] { "FF01002B00022E" }, Frames(p => p.Focus(enumCamFocus.AUTO)));
-			Assert.Equal(new[] { "FF010400000005" }, Frames(p => p.Iris(enumCamIris.OPEN)));
-			Assert.Equal(new[] { "FF010200000003" }, Frames(p => p.Iris(enumCamIris.CLOSE)));
-			Assert.Equal(new[] { "FF01002D000230" }, Frames(p => p.Iris(enumCamIris.AUTO)));
+			Assert.Equal(new[] { "FF010100000002" }, Frames(p => p.Focus(enumCamFocus.NEAR)));
+			Assert.Equal(new[] { "FF010080000081" }, Frames(p => p.Focus(enumCamFocus.FAR)));
+			Assert.Equal(new[] { "FF010200000003" }, Frames(p => p.Iris(enumCamIris.OPEN)));
+			Assert.Equal(new[] { "FF010400000005" }, Frames(p => p.Iris(enumCamIris.CLOSE)));
+		}
+
+		[Fact]
+		public void AutoFocusAndAutoIrisAreNotKeptInLaterMoves()
+		{
+			Assert.Equal(new[] { "FF01002B00022E", "FF010002020005" }, Frames(p => { p.Focus(enumCamFocus.AUTO); p.PanTilt(8, 0); }));
+			Assert.Equal(new[] { "FF01002D000230", "FF010020000021" }, Frames(p => { p.Iris(enumCamIris.AUTO); p.Zoom(1); }));
 		}
 
 		[Fact]
@@ -53,6 +59,7 @@ namespace Zaltevo.EasyView.Driver.Tests
 			Assert.Equal(new[] { "FF01000700050D" }, Frames(p => p.Preset(enumCamPosition.Guard, 5)));
 			Assert.Equal(new[] { "FF010005004D53" }, Frames(p => p.Menu(enumCamMenu.CLOSE)));
 			Assert.Equal(new[] { "FF010008003F48", "FF010000000001" }, Frames(p => p.Menu(enumCamMenu.UP)));
+			Assert.Equal(new[] { "FF0100023F0042", "FF010000000001" }, Frames(p => p.Menu(enumCamMenu.RIGHT)));
 			Assert.Equal(new[] { "FF010031000234" }, Frames(p => p.BackLight(false)));
 		}
 	}

@@ -36,6 +36,15 @@ namespace Zaltevo.EasyView.Driver.Tests
 			{
 				ACTiVideoServer.ACTiVideoServer server = Connect(host, "127.0.0.31");
 				TTokenId token = server.CanBeUsedAsStream(0, "view", 0);
+
+				// a stream that fails to connect leaves nothing behind, so a later show connects again
+				AxnvUnifiedControl.SetDeviceReachable("127.0.0.31", false);
+				Assert.Throws<System.Exception>(() => server.ShowStream(2, token, host.m_Form, new CDeviceInfo(), 0, 0, 320, 240, 0));
+				AxnvUnifiedControl.SetDeviceReachable("127.0.0.31", true);
+				Assert.Equal(new[] { "2: Connect(0)" }, host.Take("127.0.0.31"));
+				Assert.False(server.IsInStreamControl(token));
+				Assert.Empty(host.m_Form.Controls.OfType<AxnvUnifiedControl>());
+
 				server.ShowStream(2, token, host.m_Form, new CDeviceInfo(), 0, 0, 320, 240, 0);
 
 				Assert.Equal(new[] { "2: Connect(0)", "2: Play()" }, host.Take("127.0.0.31"));
@@ -128,6 +137,7 @@ namespace Zaltevo.EasyView.Driver.Tests
 			using (Host host = new Host())
 			{
 				ACTiVideoServer.ACTiVideoServer server = Connect(host, "127.0.0.33");
+				server.Active = true;
 
 				// inputs are enabled after the event control plays; a start repeated is no change
 				Assert.True(Host.Pump(() => { AxnvUnifiedControl.RaiseDeviceInput("127.0.0.33", false, 0x03); return Pins(host, enumPinType.Digital).Count == 2; }));
@@ -155,9 +165,12 @@ namespace Zaltevo.EasyView.Driver.Tests
 				server.Simulate(input, 0, enumPinType.Digital, enumPinState.Active);
 				Assert.Same(input, host.Events<TIOPin>().Last().m_TokenId);
 
+				// each server's event control is let go, whichever is disposed first
 				otherServer.Dispose();
 				other.Dispose();
+				host.Take("127.0.0.33");
 				server.Dispose();
+				Assert.Equal(new[] { "1: Disconnect()" }, host.Take("127.0.0.33"));
 			}
 		}
 

@@ -210,7 +210,10 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
             m_NvrPassword = Password;
             m_NvrIpAddr = Address;
 
-            m_ContextList.Add(m_Acti_NVRCtrl, new LiveContext(this, CustomData));
+            lock (m_ContextList)
+            {
+                m_ContextList.Add(m_Acti_NVRCtrl, new LiveContext(this, CustomData));
+            }
         }
 
         public void Dispose()
@@ -221,9 +224,12 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
                 {
                     try
                     {
-                        if (m_ContextList.ContainsKey(m_Acti_NVRCtrl))
+                        lock (m_ContextList)
                         {
-                            m_ContextList.Remove(m_Acti_NVRCtrl);
+                            if (m_ContextList.ContainsKey(m_Acti_NVRCtrl))
+                            {
+                                m_ContextList.Remove(m_Acti_NVRCtrl);
+                            }
                         }
                         if (m_Acti_NVRCtrl.ContentStatus != 0)
                         {
@@ -294,6 +300,10 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
             m_Acti_NVRCtrl.AutoReconnect = 1;
             m_Acti_NVRCtrl.DisplayTitleBar(0); //no titlebar
 
+            if (m_ConnectionTimeout != null)
+            {
+                m_ConnectionTimeout.Dispose();
+            }
             m_ConnectionTimeout = new System.Threading.Timer(OnConnectionTimeout, m_Acti_NVRCtrl, 5000, 0);
             m_Acti_NVRCtrl.Connect(1);
             m_Connecting = true;
@@ -307,9 +317,16 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
                 lock (Ctrl)
                 {
                     LiveContext Context = null;
-                    if (m_ContextList.ContainsKey(Ctrl))
+                    lock (m_ContextList)
                     {
-                        Context = m_ContextList[Ctrl];
+                        if (m_ContextList.ContainsKey(Ctrl))
+                        {
+                            Context = m_ContextList[Ctrl];
+                        }
+                    }
+                    if (Context == null)
+                    {
+                        return;
                     }
 
                     Context.LiveInstance.m_ConnectionTimeout.Dispose();
@@ -329,7 +346,8 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
                     }
                     else
                     {
-                        throw new Exception("Stream connect failed");
+                        // Stream connect failed: reported above, not thrown back into the control
+                        Context.LiveInstance.m_Connecting = false;
                     }
                 }
             }
@@ -349,11 +367,14 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
                         if (eventConnectionStatus != null && ActiCtrl.GetOcx() != null)
                         {
                             LiveContext Context = null;
-                            if (m_ContextList.ContainsKey(ActiCtrl))
+                            lock (m_ContextList)
                             {
-                                Context = m_ContextList[ActiCtrl];
-                                Status = ActiCtrl.NetworkStatus;
-                                CustomData = Context.CustomData;
+                                if (m_ContextList.ContainsKey(ActiCtrl))
+                                {
+                                    Context = m_ContextList[ActiCtrl];
+                                    Status = ActiCtrl.NetworkStatus;
+                                    CustomData = Context.CustomData;
+                                }
                             }
                         }
                     }

@@ -3,7 +3,10 @@
 // PTZ and play-position state that the drivers read back, raises the control's events after the call that causes
 // them (on the thread that made the control), writes one line to standard output for each call that reaches the
 // device, and paints its MediaSource. It decodes and renders no video and holds no recordings: a play position is
-// known once SetCurrentTime sets it. RaiseDeviceInput stands in for a device's digital inputs and motion detection.
+// known once SetCurrentTime sets it. RaiseDeviceInput stands in for a device's digital inputs and motion detection,
+// SetDeviceReachable for a device that does not answer. As the apartment-threaded ActiveX, it refuses a call that
+// reaches the device from a thread that is neither the one that made it nor a single-threaded apartment (a timer's
+// thread-pool thread), and DisablePTZ while disconnected or with PTZ not enabled.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -41,6 +44,7 @@ namespace AxnvUnifiedControlLib
 	public class AxnvUnifiedControl : Control
 	{
 		private static readonly List<AxnvUnifiedControl> m_Controls = new List<AxnvUnifiedControl>();
+		private static readonly List<string> m_Unreachable = new List<string>();
 		private static readonly DateTime m_TimeOrigin = new DateTime(1970, 1, 1);
 
 		private string m_MediaSource = "";
@@ -52,6 +56,7 @@ namespace AxnvUnifiedControlLib
 		private int m_PlayRate = (int)CtrlPlayRate.CTRL_PLAY_RATE_1X;
 		private short m_PlayDirection = (short)CtrlPlayDirection.CTRL_PLAY_FORWARD;
 		private System.Threading.Timer m_TimeCodeTimer;
+		private readonly System.Threading.Thread m_Thread = System.Threading.Thread.CurrentThread;
 
 		public event _DnvUnifiedControlEvents_OnConnectEventHandler OnConnect;
 		public event _DnvUnifiedControlEvents_OnPlayEventHandler OnPlay;
@@ -143,6 +148,17 @@ namespace AxnvUnifiedControlLib
 			}
 		}
 
+		/// <summary>The device side: the device at MediaSource answers (true) or not (false); a Connect to it then fails</summary>
+		public static void SetDeviceReachable(string MediaSource, bool Reachable)
+		{
+			lock (m_Unreachable)
+			{
+				m_Unreachable.Remove(MediaSource);
+				if (!Reachable)
+					m_Unreachable.Add(MediaSource);
+			}
+		}
+
 		public object GetOcx()
 		{
 			return IsDisposed ? null : this;
@@ -156,12 +172,20 @@ namespace AxnvUnifiedControlLib
 		public void EnableMotionDetection() { m_MotionDetectionEnabled = true; }
 		public void DisableMotionDetection() { m_MotionDetectionEnabled = false; }
 		public void EnablePTZ() { PTZStatus = 1; }
-		public void DisablePTZ() { PTZStatus = 0; }
+		public void DisablePTZ()
+		{
+			if (NetworkStatus <= 0 || PTZStatus <= 0)
+				throw new InvalidOperationException("DisablePTZ: PTZ is not enabled on a connected device");
+			PTZStatus = 0;
+		}
 
 		public void Connect(int ConnectionType)
 		{
 			Device("Connect(" + ConnectionType + ")");
-			NetworkStatus = 1;
+			lock (m_Unreachable)
+			{
+				NetworkStatus = m_Unreachable.Contains(MediaSource) ? 0 : 1;
+			}
 			m_PositionSet = false;
 			Raise(() => OnConnect, (handler) => handler(this, new _DnvUnifiedControlEvents_OnConnectEvent()));
 		}
@@ -268,6 +292,9 @@ namespace AxnvUnifiedControlLib
 
 		private void Device(string Call)
 		{
+			System.Threading.Thread caller = System.Threading.Thread.CurrentThread;
+			if (caller != m_Thread && caller.GetApartmentState() != System.Threading.ApartmentState.STA)
+				throw new InvalidOperationException("nvUnifiedControl " + MediaSource + ": " + Call + " from another apartment's thread");
 			Console.WriteLine("nvUnifiedControl " + MediaSource + " #" + ID + ": " + Call);
 		}
 
@@ -278,8 +305,16 @@ namespace AxnvUnifiedControlLib
 				BeginInvoke((MethodInvoker)delegate
 				{
 					T handler = Handler();
-					if (handler != null && !IsDisposed)
-						Call(handler);
+					try
+					{
+						if (handler != null && !IsDisposed)
+							Call(handler);
+					}
+					catch (Exception ex)
+					{
+						// what a handler throws reaches the program's unhandled-exception handling, as on Windows
+						Application.OnThreadException(ex);
+					}
 				});
 			}
 			catch (InvalidOperationException)

@@ -73,9 +73,12 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
       m_NvrName = Name;
       m_NvrPassword = Password;
       m_NvrIpAddr = Address;
+      // The recording timer calls the control: on the control's thread
+      m_SaveRecordedFileTimer.SynchronizingObject = m_Acti_NVRCtrl;
 
       // Add to Playback context instance mapper
-      m_ContextList.Add(m_Acti_NVRCtrl, new PlaybackContext(this, CustomData));
+      lock (m_ContextList)
+        m_ContextList.Add(m_Acti_NVRCtrl, new PlaybackContext(this, CustomData));
     }
 
     // Destruction
@@ -86,9 +89,12 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
         {
           try
           {
+            m_SaveRecordedFileTimer.Dispose();
+
             // Remove from Playback context instance mapper
-            if (m_ContextList.ContainsKey(m_Acti_NVRCtrl))
-              m_ContextList.Remove(m_Acti_NVRCtrl);
+            lock (m_ContextList)
+              if (m_ContextList.ContainsKey(m_Acti_NVRCtrl))
+                m_ContextList.Remove(m_Acti_NVRCtrl);
 
             if (m_Acti_NVRCtrl.ContentStatus != (int)CTRL_CONTENT_STATUS.CTRL_CONTENT_STATUS_IDLE)
               m_Acti_NVRCtrl.Stop();
@@ -167,8 +173,9 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 
         // Find PlayBack instance pointer from object to driver instance mapper
         PlaybackContext Context = null;
-        if (m_ContextList.ContainsKey(pCtrl))
-          Context = m_ContextList[pCtrl];
+        lock (m_ContextList)
+          if (m_ContextList.ContainsKey(pCtrl))
+            Context = m_ContextList[pCtrl];
 
         // Connection completed in any event, stop the hung connection timer
         if (Context != null && Context.PlaybackInstance.m_ConnectionTimeout != null)
@@ -177,12 +184,13 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
         if (eventConnectionStatus != null && Context != null)
           eventConnectionStatus(pCtrl.NetworkStatus > (int)CTRL_NETWORK_STATUS.CTRL_NETWORK_STATUS_OFF, Context.CustomData);
 
+        // Stream connect failed: reported above, not thrown back into the control
         if (pCtrl.NetworkStatus <= (int)CTRL_NETWORK_STATUS.CTRL_NETWORK_STATUS_OFF)
-          throw new Exception("Stream connect failed");
+          return;
 
         pCtrl.StartStream();
         if (pCtrl.NetworkStatus <= (int)CTRL_NETWORK_STATUS.CTRL_NETWORK_STATUS_OFF)
-          throw new Exception("Stream connect failed");
+          return;
 
         if (Context != null)
         {
@@ -210,12 +218,13 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
             {
               // Find PlayBack instance pointer from object to driver instance mapper
               PlaybackContext Context = null;
-              if (m_ContextList.ContainsKey(pCtrl))
-              {
-                Context = m_ContextList[pCtrl];
-                Status = pCtrl.NetworkStatus;
-                CustomData = Context.CustomData;
-              }
+              lock (m_ContextList)
+                if (m_ContextList.ContainsKey(pCtrl))
+                {
+                  Context = m_ContextList[pCtrl];
+                  Status = pCtrl.NetworkStatus;
+                  CustomData = Context.CustomData;
+                }
             }
           }
           catch
@@ -242,6 +251,8 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 
     public void StopPlayback()
     {
+      if (m_Acti_NVRCtrl == null)
+        return;
       MyDebug("ACTi NVRCtrl StopPlayback started, NetworkStatus=" + m_Acti_NVRCtrl.NetworkStatus + ", ContentStatus=" + m_Acti_NVRCtrl.ContentStatus);
 
       if (m_Acti_NVRCtrl != null)

@@ -35,7 +35,7 @@ namespace Zaltevo.EasyView.Driver.ACTiVideoServer
 
         public void Dispose()
         {
-            lock (this)
+            lock (m_Stream)
             {
                 if (m_ACTiMediaEvent != null)
                 {
@@ -127,6 +127,11 @@ namespace Zaltevo.EasyView.Driver.ACTiVideoServer
                     }
                     catch (Exception ex)
                     {
+                        if (m_Stream.Contains(token.m_DriverData))
+                        {
+                            ((CACTiMediaControl)m_Stream[token.m_DriverData]).Dispose();
+                            m_Stream.Remove(token.m_DriverData);
+                        }
                         throw new Exception(ToString() + ".ShowStream -> " + ex.Message);
                     }
                 }

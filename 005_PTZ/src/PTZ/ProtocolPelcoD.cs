@@ -210,12 +210,13 @@ namespace Zaltevo.EasyView.Driver.CameraProcols
 					NewCmd[1]=0x2B;
 					NewCmd[2]=0;
 					NewCmd[3]=0x02;
-					break;
+					SendCmd(NewCmd);			// One-shot extended command: not kept as current, not repeated
+					return;
 				case Zaltevo.EasyView.Enums.enumCamFocus.NEAR :
-					NewCmd[1]|=0x80;			// NEAR Focus
+					NewCmd[0]|=0x01;			// NEAR Focus
 					break;
 				case Zaltevo.EasyView.Enums.enumCamFocus.FAR :
-					NewCmd[0]|=0x01;			// FAR Focus
+					NewCmd[1]|=0x80;			// FAR Focus
 					break;
 			}
 			SendCmd(NewCmd);				// Send the command
@@ -255,12 +256,13 @@ namespace Zaltevo.EasyView.Driver.CameraProcols
 					NewCmd[1] = 0x2D;
 					NewCmd[2] = 0;
 					NewCmd[3] = 0x02;
-					break;
+					SendCmd(NewCmd);			// One-shot extended command: not kept as current
+					return;
 				case Zaltevo.EasyView.Enums.enumCamIris.OPEN :
-					NewCmd[0]=0x04;			// Open Iris
+					NewCmd[0]=0x02;			// Open Iris
 					break;
 				case Zaltevo.EasyView.Enums.enumCamIris.CLOSE :
-					NewCmd[0]=0x02;			// Closed Iris
+					NewCmd[0]=0x04;			// Closed Iris
 					break;
 			}
 
@@ -308,11 +310,11 @@ namespace Zaltevo.EasyView.Driver.CameraProcols
 					PanTilt(0,0);
 					return;
 				case Enums.enumCamMenu.RIGHT:
-					PanTilt(-500,0);
+					PanTilt(500,0);
 					PanTilt(0,0);
 					return;
 				case Enums.enumCamMenu.LEFT:
-					PanTilt(500,0);
+					PanTilt(-500,0);
 					PanTilt(0,0);
 					return;
 				default:
@@ -366,6 +368,12 @@ namespace Zaltevo.EasyView.Driver.CameraProcols
 					NewCmd[1]=0x07;
 					NewCmd[2]=0x00;
 					NewCmd[3]=(byte)(Pos);
+					break;
+				case Enums.enumCamPosition.Pattern:		// Run Pattern
+					NewCmd[0]=0;
+					NewCmd[1]=0x23;
+					NewCmd[2]=0x00;
+					NewCmd[3]=0x00;
 					break;
 			}
 			SendCmd(NewCmd);

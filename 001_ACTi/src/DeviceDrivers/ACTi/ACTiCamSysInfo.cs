@@ -156,7 +156,7 @@ namespace Zaltevo.EasyView.Driver.ACTi
             byte[] br;
             int i;
             IPEndPoint endpoint;
-            Socket skt;
+            Socket skt = null;
             int revlen = 0;
             StringBuilder   HttpResponse;
             int             ridx;
@@ -171,7 +171,7 @@ namespace Zaltevo.EasyView.Driver.ACTi
             try
             {
                 // GET /cgi-bin/system?USER=ADMIN&PWD=123456&SYSTEM_INFO HTTP/1.1<CR><LF>
-                // Connection: Keep-Alive<CR><LF>
+                // Connection: close<CR><LF>
                 // Host: x.x.x.x<CR><LF>
                 // <CR><LF>
 
@@ -181,7 +181,7 @@ namespace Zaltevo.EasyView.Driver.ACTi
                 sb.Append("USER=" + Uri.EscapeDataString(m_Name ?? "") + "&");
                 sb.Append("PWD=" + Uri.EscapeDataString(m_Password ?? "") + "&");
                 sb.Append("SYSTEM_INFO HTTP/1.1\r\n");
-                sb.Append("Connection: Keep-Alive\r\n");
+                sb.Append("Connection: close\r\n");
                 sb.Append("Host: " + m_IPAddress.ToString() + "\r\n");
                 sb.Append("\r\n");
 
@@ -226,6 +226,11 @@ namespace Zaltevo.EasyView.Driver.ACTi
                 {
                     if (cr[ridx - 1] == '\n' && cr[ridx] == '\n')
                     {
+                        break;
+                    }
+                    if (cr[ridx - 1] == '\n' && cr[ridx] == '\r' && ridx + 1 < HttpResponse.Length && cr[ridx + 1] == '\n')
+                    {
+                        ridx++;
                         break;
                     }
                 }
@@ -294,6 +299,13 @@ namespace Zaltevo.EasyView.Driver.ACTi
             catch
             {
                 result = false;
+            }
+            finally
+            {
+                if (skt != null)
+                {
+                    skt.Close();
+                }
             }
 
             return result;

@@ -422,7 +422,10 @@ namespace Zaltevo.EasyView.Driver.ACTi
 
             try
             {
-                m_ActiCtrl.DisablePTZ();
+                if (m_ActiCtrl.PTZStatus > 0)
+                {
+                    m_ActiCtrl.DisablePTZ();
+                }
 
                 if (m_ActiCtrl.ContentStatus > 0)
                 {

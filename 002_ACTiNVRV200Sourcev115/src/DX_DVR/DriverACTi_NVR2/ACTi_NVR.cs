@@ -1506,6 +1506,7 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 
 					if(!SearchPlayback(playback, StartTime))
 					{
+						playback.Dispose();
 						throw new Exception("Failed to find specific NVR recording");
 					}
 

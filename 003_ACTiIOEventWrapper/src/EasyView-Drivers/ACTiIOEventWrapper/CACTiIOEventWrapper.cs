@@ -30,7 +30,7 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
         {
             set
             {
-                if (value == true)
+                if (value == true && m_Thread != null && (m_Thread.ThreadState & ThreadState.Unstarted) != 0)
                     m_Thread.Start();
             }
         }
@@ -43,7 +43,7 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
         public bool m_OutputInCtrlSent;
         public uint m_Box;
         private System.Timers.Timer m_OutputTimer;
-        private bool m_OutputSemaphore;
+        private int m_OutputSemaphore;
         public bool[] m_OutputPinArray = new bool[64];
         int m_Unconnected = 1;
 
@@ -82,20 +82,21 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
             m_OutputTimer = new System.Timers.Timer();
             m_OutputTimer.Interval = 30000F;
             m_OutputTimer.AutoReset = false;
+            m_OutputTimer.SynchronizingObject = m_ACTiOutputEvent;
             m_OutputTimer.Elapsed += new System.Timers.ElapsedEventHandler(OutputTimer_Elapsed);
             lock (m_InputCtrlList)
             {
                 m_InputCtrlList.Add(m_ACTiInputEvent);
-            }
             
-            // Create static thread for connecting ACTi IO class
-            if (m_Thread == null || !m_Thread.IsAlive)
-            {
-                m_Unconnected = 1;
-                m_Thread = new Thread(WorkThread);
-                m_Thread.SetApartmentState(ApartmentState.STA);
-                m_Thread.Name = ToString() + " - IO ConnectThread";
-                m_Thread.Start();
+                // Create static thread for connecting ACTi IO class, unless one has yet to take the list
+                if (m_Thread == null || !m_Thread.IsAlive)
+                {
+                    m_Unconnected = 1;
+                    m_Thread = new Thread(WorkThread);
+                    m_Thread.SetApartmentState(ApartmentState.STA);
+                    m_Thread.Name = ToString() + " - IO ConnectThread";
+                    m_Thread.Start();
+                }
             }
         }
 
@@ -115,6 +116,7 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
                     else
                     {
                         m_Unconnected = 0;
+                        m_Thread = null;
                         break;
                     }
                 }
@@ -142,7 +144,12 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
         {
             try
             {
-                m_Thread.Abort();
+                // Leave the shared thread to the other instances; this one's control is not to be connected
+                lock (m_InputCtrlList)
+                {
+                    m_InputCtrlList.Remove(m_ACTiInputEvent);
+                }
+                m_OutputTimer.Dispose();
                 m_ACTiInputEvent.DisableDigitalInput();
                 m_ACTiInputEvent.DisableMotionDetection();
                 m_ACTiInputEvent.Disconnect();
@@ -158,11 +165,11 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
 
         private void OutputTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
+            // Leave the output to SetOutput while it holds the semaphore
+            if (Interlocked.CompareExchange(ref m_OutputSemaphore, 1, 0) != 0)
+                return;
             try
             {
-                if (m_OutputSemaphore == true)
-                    return;
-                m_OutputSemaphore = true;
                 if (m_ACTiOutputEvent.NetworkStatus > 0)
                     m_ACTiOutputEvent.Disconnect();
             }
@@ -170,7 +177,7 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
             { }
             finally
             {
-                m_OutputSemaphore = false;
+                m_OutputSemaphore = 0;
             }
         }
 
@@ -179,9 +186,8 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
             try
             {
                 // Wait for semaphore
-                while (m_OutputSemaphore == true)
+                while (Interlocked.CompareExchange(ref m_OutputSemaphore, 1, 0) != 0)
                     Thread.Sleep(100);
-                m_OutputSemaphore = true;
                 m_OutputTimer.Stop();
                 if (m_ACTiOutputEvent.NetworkStatus <= 0)
                 {
@@ -223,7 +229,7 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
             { }
             finally
             {
-                m_OutputSemaphore = false;
+                m_OutputSemaphore = 0;
             }
         }
 

@@ -358,7 +358,10 @@ namespace Zaltevo.EasyView.Driver.ACTiVideoServer
 			MyDebug("ACTiCtrl Dispose");
 			try
 			{
-				m_ActiCtrl.DisablePTZ();
+				if (m_ActiCtrl.PTZStatus > 0)
+				{
+					m_ActiCtrl.DisablePTZ();
+				}
 				if (m_ActiCtrl.ContentStatus > 0)
 				{
 					m_ActiCtrl.Stop();
