@@ -239,8 +239,8 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
             {
                 if (!(sender is AxnvUnifiedControl))
                     return;
-                AxnvUnifiedControl evenReceiver = (AxnvUnifiedControl)sender;
-                m_EventDI(evenReceiver.MediaSource, evenReceiver.ID, e.nDI);
+                AxnvUnifiedControl eventReceiver = (AxnvUnifiedControl)sender;
+                m_EventDI(eventReceiver.MediaSource, eventReceiver.ID, e.nDI);
             }
         }
 
@@ -250,8 +250,8 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
             {
                 if (!(sender is AxnvUnifiedControl))
                     return;
-                AxnvUnifiedControl evenReceiver = (AxnvUnifiedControl)sender;
-                m_EventDIEnd(evenReceiver.MediaSource, evenReceiver.ID, 0);
+                AxnvUnifiedControl eventReceiver = (AxnvUnifiedControl)sender;
+                m_EventDIEnd(eventReceiver.MediaSource, eventReceiver.ID, 0);
             }
         }
 
@@ -261,8 +261,8 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
             {
                 if (!(sender is AxnvUnifiedControl))
                     return;
-                AxnvUnifiedControl evenReceiver = (AxnvUnifiedControl)sender;
-                m_EventMDStart(evenReceiver.MediaSource, evenReceiver.ID, (e.nMD >> 1));
+                AxnvUnifiedControl eventReceiver = (AxnvUnifiedControl)sender;
+                m_EventMDStart(eventReceiver.MediaSource, eventReceiver.ID, (e.nMD >> 1));
             }
         }
 
@@ -272,8 +272,8 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
             {
                 if (!(sender is AxnvUnifiedControl))
                     return;
-                AxnvUnifiedControl evenReceiver = (AxnvUnifiedControl)sender;
-                m_EventMDEnd(evenReceiver.MediaSource, evenReceiver.ID, 0);
+                AxnvUnifiedControl eventReceiver = (AxnvUnifiedControl)sender;
+                m_EventMDEnd(eventReceiver.MediaSource, eventReceiver.ID, 0);
             }
         }
     }

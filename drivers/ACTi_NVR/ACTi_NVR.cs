@@ -1230,16 +1230,16 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 						if(bOK)
 						{
 							// Filter out repeats
-							bool bRepeat2 = false;
+							bool bRepeat = false;
 							foreach(CNVRRecording nvrRec in alRecordings)
 							{
 								if(nvrRec.recording_id.CompareTo(nvrRecording.recording_id) == 0)
 								{
-									bRepeat2 = true;
+									bRepeat = true;
 									break;
 								}
 							}
-							if(!bRepeat2)
+							if(!bRepeat)
 							{
 								// Get UTC times
 								nvrRecording.starttime = 
@@ -1311,18 +1311,18 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 			// Get NVR recordings, starting at the specified day
 			GetNVRRecordings(tmpDateTime, cameraID, m_HostName, rlCurrent.List);
 			
-			ArrayList alCDryTime;
+			ArrayList alTimeBlocks;
 			TimeBlock dTimeBlock;
 			if(rlCurrent != null && rlCurrent.List.Count > 0)
 			{
-				alCDryTime = new ArrayList();
+				alTimeBlocks = new ArrayList();
 				foreach(CNVRRecording nvrRecording in rlCurrent.List)
 				{
 					dTimeBlock = new TimeBlock(nvrRecording.starttime, nvrRecording.duration);
-					alCDryTime.Add(dTimeBlock);
+					alTimeBlocks.Add(dTimeBlock);
 					printNVRRecording(nvrRecording);
 				}
-				Tb = (TimeBlock[]) alCDryTime.ToArray(typeof(TimeBlock));
+				Tb = (TimeBlock[]) alTimeBlocks.ToArray(typeof(TimeBlock));
 			}
 		}
 
