@@ -98,12 +98,12 @@ namespace Zaltevo.EasyView.Driver.ACTi
 
             if (first >= 0 && first <= 9)
             {
-                c = (char)((int)('0') + first);
+                c = (char)('0' + first);
                 sb.Append(c);
             }
             else
             {
-                c = (char)((int)('A') + first - 10);
+                c = (char)('A' + first - 10);
                 sb.Append(c);
             }
 
@@ -111,12 +111,12 @@ namespace Zaltevo.EasyView.Driver.ACTi
 
             if (second >= 0 && second <= 9)
             {
-                c = (char)((int)('0') + second);
+                c = (char)('0' + second);
                 sb.Append(c);
             }
             else
             {
-                c = (char)((int)('A') + second - 10);
+                c = (char)('A' + second - 10);
                 sb.Append(c);
             }
 
@@ -185,7 +185,6 @@ namespace Zaltevo.EasyView.Driver.ACTi
                 sb.Append("Host: " + m_IPAddress.ToString() + "\r\n");
                 sb.Append("\r\n");
 
-                cr = new char[sb.Length];
                 cr = sb.ToString().ToCharArray();
 
                 br = new Byte[sb.Length];
@@ -218,7 +217,6 @@ namespace Zaltevo.EasyView.Driver.ACTi
                     }
                 }
 
-                cr = new char[HttpResponse.Length];
                 cr = HttpResponse.ToString().ToCharArray();
 
                 HttpContent = new StringBuilder();
@@ -243,11 +241,11 @@ namespace Zaltevo.EasyView.Driver.ACTi
                 }
 
                 content = HttpContent.ToString();
-                lines = content.Split((char)'\n');
+                lines = content.Split('\n');
 
                 for (i = 0; i < lines.Length; i++)
                 {
-                    nvpair = lines[i].Split((char)'=');
+                    nvpair = lines[i].Split('=');
 
                     if (nvpair.Length == 2)
                     {
@@ -261,7 +259,7 @@ namespace Zaltevo.EasyView.Driver.ACTi
 
                         if (name.CompareTo("MAC Address") == 0)
                         {
-                            macArray = value.Split((char)':');
+                            macArray = value.Split(':');
                             if (macArray.Length == 6)
                             {
                                 m_MACAddress = new int[6];

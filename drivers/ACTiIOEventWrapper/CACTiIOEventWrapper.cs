@@ -80,7 +80,7 @@ namespace Zaltevo.EasyView.Driver.ACTiIOEventWrapper
             m_ACTiOutputEvent = new AxnvUnifiedControl();
             m_ACTiOutputEvent.Parent = Parent;
             m_OutputTimer = new System.Timers.Timer();
-            m_OutputTimer.Interval = 30000F;
+            m_OutputTimer.Interval = 30000;
             m_OutputTimer.AutoReset = false;
             m_OutputTimer.SynchronizingObject = m_ACTiOutputEvent;
             m_OutputTimer.Elapsed += new System.Timers.ElapsedEventHandler(OutputTimer_Elapsed);

@@ -94,7 +94,7 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 		{
 			get
 			{
-				return (m_TargetEP == null) ? false:true; 
+				return m_TargetEP != null;
 			}
 		}
 		public bool Active
@@ -229,8 +229,7 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 
 					while (count > 0) 
 					{
-						string str = new string(read, 0, count);
-						strBuilder.Append(str);
+						strBuilder.Append(read, 0, count);
 						count = readStream.Read(read, 0, 256);
 					}
 					response.Close();
@@ -956,8 +955,7 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 
 				while (count > 0) 
 				{
-					string str = new string(read, 0, count);
-					strBuilder.Append(str);
+					strBuilder.Append(read, 0, count);
 					count = readStream.Read(read, 0, 256);
 				}
 				response.Close();
@@ -1021,8 +1019,7 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 					}
 				}
 				// Sort in descending order
-				System.Collections.IComparer iCompEvent = new EventSorter();
-				m_alEvents.Sort(iCompEvent);
+				m_alEvents.Sort(new EventSorter());
 
 				// print event list
 				foreach(CNVREvent nvrEvent in m_alEvents)
@@ -1098,8 +1095,7 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 
 				while (count > 0) 
 				{
-					string str = new string(read, 0, count);
-					strBuilder.Append(str);
+					strBuilder.Append(read, 0, count);
 					count = readStream.Read(read, 0, 256);
 				}
 				response.Close();
@@ -1259,8 +1255,7 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 				}
 
 				// Sort in ascending order
-				System.Collections.IComparer iComp = new RecordingSorter();
-				alRecordings.Sort(iComp);
+				alRecordings.Sort(new RecordingSorter());
 			}
 			catch(Exception e)
 			{

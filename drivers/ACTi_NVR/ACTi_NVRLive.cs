@@ -383,7 +383,7 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
 
                 if (CustomData != null)
                 {
-                    eventConnectionStatus(Status > 0 ? true : false, CustomData);
+                    eventConnectionStatus(Status > 0, CustomData);
                 }
             }
         }

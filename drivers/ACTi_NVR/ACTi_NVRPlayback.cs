@@ -347,7 +347,7 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
       m_Filename = Recording.filelocation;
       m_FileStartTime = Recording.starttime;
       m_FileEndTime = Recording.endtime;
-      m_FileDuration = (m_FileEndTime.Ticks - m_FileStartTime.Ticks) / 10000000;
+      m_FileDuration = (m_FileEndTime.Ticks - m_FileStartTime.Ticks) / TimeSpan.TicksPerSecond;
       m_FileTimezone = Recording.timezone - 12;
       m_StartTime = m_FileStartTime;
       MyDebug("  Filename=" + m_Filename + ", FileStartTime=" + m_FileStartTime + ", FileEndTime=" + m_FileEndTime + ", FileDuration=" + m_FileDuration + ", RecordingListIndex=" + m_RecordingListIndex);
@@ -361,7 +361,7 @@ namespace Zaltevo.EasyView.Driver.ACTi_NVR
       {
         // We are already playing this recording, slide it
         System.DateTime TimeOrigin = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
-        long seconds = (StartTime.Ticks - TimeOrigin.Ticks) / 10000000;
+        long seconds = (StartTime.Ticks - TimeOrigin.Ticks) / TimeSpan.TicksPerSecond;
         MyDebug("ACTi_NVRCtrl SlideRecordedFile: Inside position=" + seconds);
 
         m_Acti_NVRCtrl.Pause();
